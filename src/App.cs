@@ -191,3 +191,16 @@ namespace Miqat {
     }
   }
 }
+
+namespace Miqat {
+  public static class App {
+    // العبارة التي تُنطق وتُعرض مع التنبيه
+    public static string Phrase(PrayerEvent ev){
+      string name = Text.PrayerName(ev.Prayer, ev.LocalDate);
+      if(ev.Prayer==1) return ev.Kind==EventKind.Pre ? "اقترب وقت "+name : "حان وقت "+name;
+      if(ev.Kind==EventKind.Pre) return "اقترب وقت أذان صلاة "+name;
+      if(ev.Kind==EventKind.Iqama) return "اقتربت إقامة صلاة "+name;
+      return "حان وقت صلاة "+name;
+    }
+  }
+}
