@@ -10,24 +10,24 @@ namespace Miqat.Tests
     // Every test starts from fresh default settings in a data folder of its own.
     public abstract class Fresh
     {
-        static readonly string[,] Ids =
-        {
-            { "Arab Standard Time", "Asia/Riyadh" }, { "Arabian Standard Time", "Asia/Dubai" }, { "Egypt Standard Time", "Africa/Cairo" },
-            { "Jordan Standard Time", "Asia/Amman" }, { "Arabic Standard Time", "Asia/Baghdad" }, { "Syria Standard Time", "Asia/Damascus" },
-            { "Middle East Standard Time", "Asia/Beirut" }, { "West Bank Standard Time", "Asia/Hebron" }, { "Sudan Standard Time", "Africa/Khartoum" },
-            { "Libya Standard Time", "Africa/Tripoli" }, { "W. Central Africa Standard Time", "Africa/Lagos" }, { "Morocco Standard Time", "Africa/Casablanca" },
-            { "Turkey Standard Time", "Europe/Istanbul" }, { "Pakistan Standard Time", "Asia/Karachi" }, { "Singapore Standard Time", "Asia/Singapore" },
-            { "SE Asia Standard Time", "Asia/Bangkok" }, { "Romance Standard Time", "Europe/Paris" }, { "GMT Standard Time", "Europe/London" },
-            { "Eastern Standard Time", "America/New_York" },
-        };
+        const string Ids =
+            "Arab Standard Time=Asia/Riyadh;Arabian Standard Time=Asia/Dubai;Egypt Standard Time=Africa/Cairo;" +
+            "Jordan Standard Time=Asia/Amman;Arabic Standard Time=Asia/Baghdad;Syria Standard Time=Asia/Damascus;" +
+            "Middle East Standard Time=Asia/Beirut;West Bank Standard Time=Asia/Hebron;" +
+            "Sudan Standard Time=Africa/Khartoum;Libya Standard Time=Africa/Tripoli;" +
+            "W. Central Africa Standard Time=Africa/Lagos;Morocco Standard Time=Africa/Casablanca;" +
+            "Turkey Standard Time=Europe/Istanbul;Pakistan Standard Time=Asia/Karachi;" +
+            "Singapore Standard Time=Asia/Singapore;SE Asia Standard Time=Asia/Bangkok;" +
+            "Romance Standard Time=Europe/Paris;GMT Standard Time=Europe/London;" +
+            "Eastern Standard Time=America/New_York";
 
         static Fresh()
         {
             if (Path.DirectorySeparatorChar != '/') return;
             string dir = Path.Combine(Path.GetTempPath(), "miqat-zones");
             Directory.CreateDirectory(dir);
-            for (int i = 0; i < Ids.GetLength(0); i++)
-                File.Copy(Path.Combine("/usr/share/zoneinfo", Ids[i, 1]), Path.Combine(dir, Ids[i, 0]), true);
+            foreach (string id in Ids.Split(';'))
+                File.Copy(Path.Combine("/usr/share/zoneinfo", id.Split('=')[1]), Path.Combine(dir, id.Split('=')[0]), true);
             Environment.SetEnvironmentVariable("TZDIR", dir);
         }
 
