@@ -9,6 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
+using Forms = System.Windows.Forms;
 
 namespace Miqat {
   public static class Ui {
@@ -194,6 +195,36 @@ namespace Miqat {
 
 namespace Miqat {
   public static class App {
+    [STAThread]
+    public static int Main(string[] args){
+      WebLibs.Hook();
+      Store.Load();
+      Updater.Enabled = Store.S.AutoUpdate;
+      var app = new Application{ShutdownMode=ShutdownMode.OnExplicitShutdown};
+      Ui.LoadTheme();
+      // أول تشغيل: بلا موقع مختار لا يبدأ البرنامج
+      if(Store.S.LocSource=="" && new SetupWindow().ShowDialog()!=true) return 0;
+      var w = new MainWindow();
+
+      string ico = System.IO.Path.Combine(Store.DataDir, "miqat.ico");
+      Directory.CreateDirectory(Store.DataDir);
+      Ui.MakeIcon(ico);
+      var tray = new Forms.NotifyIcon{Icon=new System.Drawing.Icon(ico, Forms.SystemInformation.SmallIconSize), Text="ميقات", Visible=true};
+      Action open = delegate{ w.Show(); if(w.WindowState==WindowState.Minimized) w.WindowState=WindowState.Normal; w.Activate(); };
+      var menu = new Forms.ContextMenuStrip{RightToLeft=Forms.RightToLeft.Yes};
+      menu.Items.Add("فتح ميقات", null, delegate{ open(); });
+      menu.Items.Add("خروج", null, delegate{ w.ReallyClose=true; w.Close(); tray.Dispose(); app.Shutdown(); });
+      tray.ContextMenuStrip = menu;
+      tray.DoubleClick += delegate{ open(); };
+
+      w.Show();
+      Updater.CheckInBackground();
+      // جدول رسمي جديد وصل في الخلفية
+      OfficialOnline.Updated += delegate{ w.Dispatcher.BeginInvoke((Action)delegate{ Schedule.Reset(); w.Restyle(); }); };
+      app.Run();
+      return 0;
+    }
+
     // العبارة التي تُنطق وتُعرض مع التنبيه
     public static string Phrase(PrayerEvent ev){
       string name = Text.PrayerName(ev.Prayer, ev.LocalDate);

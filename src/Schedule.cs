@@ -175,7 +175,7 @@ namespace Miqat
 
     public static class Text
     {
-        static readonly string[] Names = { "الفجر", "الشروق", "الظهر", "العصر", "المغرب", "العشاء" };
+        public static readonly string[] Names = { "الفجر", "الشروق", "الظهر", "العصر", "المغرب", "العشاء" };
 
         public static string PrayerName(int i, DateTime date)
         {
@@ -192,5 +192,55 @@ namespace Miqat
         }
 
         public static string Num(int n) { return Digits(n.ToString(CultureInfo.InvariantCulture)); }
+
+        public static readonly string[] DayNames = { "الأحد", "الاثنين", "الثلاثاء", "الأربعاء", "الخميس", "الجمعة", "السبت" };
+        public static readonly string[] MonthNames = { "يناير", "فبراير", "مارس", "أبريل", "مايو", "يونيو", "يوليو", "أغسطس", "سبتمبر", "أكتوبر", "نوفمبر", "ديسمبر" };
+        public static readonly string[] HijriMonthNames = { "محرم", "صفر", "ربيع الأول", "ربيع الآخر", "جمادى الأولى", "جمادى الآخرة", "رجب", "شعبان", "رمضان", "شوال", "ذو القعدة", "ذو الحجة" };
+
+        // لحظة UTC بتوقيت الموقع، بنظام الاثنتي عشرة ساعة: ٣:١١ م
+        public static string Time(DateTime utc)
+        {
+            DateTime t = Schedule.Local(utc);
+            int h = t.Hour % 12 == 0 ? 12 : t.Hour % 12;
+            return Num(h) + ":" + Digits(t.Minute.ToString("00", CultureInfo.InvariantCulture)) + (t.Hour < 12 ? " ص" : " م");
+        }
+
+        // الثلاثاء، ١ ديسمبر ٢٠٢٦
+        public static string Date(DateTime date)
+        {
+            return DayNames[(int)date.DayOfWeek] + "، " + Num(date.Day) + " " + MonthNames[date.Month - 1] + " " + Num(date.Year);
+        }
+
+        // ٢١ جمادى الآخرة ١٤٤٨ هـ، أو فارغ خارج مدى التقويم
+        public static string HijriDate(DateTime date)
+        {
+            int y, m, d;
+            if (!Hijri.TryGet(date, out y, out m, out d)) return "";
+            return Num(d) + " " + HijriMonthNames[m - 1] + " " + Num(y) + " هـ";
+        }
+
+        // الأشهر الهجرية التي تمر بها الأيام من first إلى last: جمادى الآخرة – رجب ١٤٤٨ هـ
+        public static string HijriMonths(DateTime first, DateTime last)
+        {
+            var b = new StringBuilder();
+            int year = 0, month = 0;
+            for (DateTime d = first.Date; d <= last.Date; d = d.AddDays(1))
+            {
+                int y, m, day;
+                if (!Hijri.TryGet(d, out y, out m, out day) || (y == year && m == month)) continue;
+                if (year != 0) b.Append((y != year ? " " + Num(year) : "") + " – ");
+                b.Append(HijriMonthNames[m - 1]);
+                year = y; month = m;
+            }
+            return year == 0 ? "" : b + " " + Num(year) + " هـ";
+        }
+
+        // ما بقي حتى وقت ما: ٠٢:٤٦:٤٧
+        public static string Countdown(TimeSpan left)
+        {
+            if (left < TimeSpan.Zero) left = TimeSpan.Zero;
+            return Digits(((int)left.TotalHours).ToString("00", CultureInfo.InvariantCulture) + ":"
+                + left.Minutes.ToString("00", CultureInfo.InvariantCulture) + ":" + left.Seconds.ToString("00", CultureInfo.InvariantCulture));
+        }
     }
 }

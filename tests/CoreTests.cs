@@ -151,6 +151,25 @@ namespace Miqat.Tests
             Assert.False(Hijri.TryGet(new DateTime(2090, 1, 1), out y, out m, out d));
             Assert.False(Hijri.IsRamadan(new DateTime(2026, 12, 1)));
         }
+
+        [Fact]
+        public void TimesAndDatesAreWrittenInArabic()
+        {
+            Use("تيماء");
+            Store.S.CustomEnabled = true; Schedule.Reset();   // 05:00 06:30 12:30 16:00 18:30 20:00 whatever the tables
+            var t = Schedule.Times(Dec);
+            DateTime middle, last;
+            Schedule.Night(Dec, out middle, out last);
+            Assert.Equal(new[] { "5:00 ص", "12:30 م", "4:00 م", "11:45 م", "1:30 ص" },
+                new[] { Text.Time(t[0]), Text.Time(t[2]), Text.Time(t[3]), Text.Time(middle), Text.Time(last) });
+            Assert.Equal("الثلاثاء، 1 ديسمبر 2026", Text.Date(Dec));
+            Assert.Equal("21 جمادى الآخرة 1448 هـ", Text.HijriDate(Dec));
+            Assert.Equal("جمادى الآخرة – رجب 1448 هـ", Text.HijriMonths(Dec, new DateTime(2026, 12, 31)));
+            Assert.Equal("ذو الحجة 1447 – محرم 1448 هـ", Text.HijriMonths(new DateTime(2026, 6, 1), new DateTime(2026, 6, 30)));
+            Assert.Equal("26:05:09", Text.Countdown(new TimeSpan(1, 2, 5, 9)));
+            Store.S.ArabicDigits = true;
+            Assert.Equal("٥:٠٠ ص", Text.Time(t[0]));
+        }
     }
 
     public class AlertTests : Fresh
