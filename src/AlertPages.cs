@@ -1,0 +1,13 @@
+using System.Windows;
+
+namespace Miqat
+{
+    public partial class MainWindow
+    {
+        // صفحات التنبيهات: التنبيهات، وقبل الأذان، والأذان، والإقامة
+        UIElement AlertPage(string page)
+        {
+            return null;
+        }
+    }
+}
