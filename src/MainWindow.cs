@@ -69,6 +69,7 @@ namespace Miqat
             Loaded += new RoutedEventHandler(OnLoaded);
             timer.Tick += delegate { Tick(); };
             timer.Start();
+            Updater.Changed += delegate { Dispatcher.BeginInvoke((Action)delegate { if (page == "update") Go("update"); }); };
             Restyle();
         }
 
