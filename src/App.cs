@@ -214,7 +214,7 @@ namespace Miqat {
       Action open = delegate{ w.Show(); if(w.WindowState==WindowState.Minimized) w.WindowState=WindowState.Normal; w.Activate(); };
       var menu = new Forms.ContextMenuStrip{RightToLeft=Forms.RightToLeft.Yes};
       menu.Items.Add("فتح ميقات", null, delegate{ open(); });
-      menu.Items.Add("خروج", null, delegate{ w.ReallyClose=true; w.Close(); tray.Dispose(); app.Shutdown(); });
+      menu.Items.Add("خروج", null, delegate{ w.ReallyClose=true; w.Close(); app.Shutdown(); });
       tray.ContextMenuStrip = menu;
       tray.DoubleClick += delegate{ open(); };
 
@@ -223,6 +223,7 @@ namespace Miqat {
       // جدول رسمي جديد وصل في الخلفية
       OfficialOnline.Updated += delegate{ w.Dispatcher.BeginInvoke((Action)delegate{ Schedule.Reset(); w.Restyle(); }); };
       app.Run();
+      tray.Dispose();
       return 0;
     }
 
