@@ -73,6 +73,7 @@ namespace Miqat {
       {"plus","M12,5 V19 M5,12 H19"},
       {"refresh","M19.5,12 A7.5,7.5 0 1 1 17.2,6.6 M18,2.8 V7.2 H13.6"},
       {"play","M8,5 L19,12 L8,19 Z"},
+      {"stop","M7,7 H17 V17 H7 Z"},
       {"folder","M3,7 H9.5 L11.5,9.5 H21 V19 H3 Z"},
       {"info","M12,3.5 A8.5,8.5 0 1 1 11.99,3.5 Z M12,11 V16.5 M12,7.7 V7.9"},
       {"map","M3.5,6.5 L9,4.5 L15,6.5 L20.5,4.5 V17.5 L15,19.5 L9,17.5 L3.5,19.5 Z M9,4.5 V17.5 M15,6.5 V19.5"},
@@ -198,6 +199,16 @@ namespace Miqat {
     [STAThread]
     public static int Main(string[] args){
       WebLibs.Hook();
+      // اختبارات المؤلف الذاتية على ويندوز (Tests في Miqat.cs)، ولا تحتاج إلى الإعدادات المحفوظة
+      string mode = args.Length>=2 ? args[0] : "";
+      if(mode=="--selftest") return Tests.Run(args[1], args.Length>2 && args[2]!="-" ? args[2] : null, args.Length>3 && args[3]=="online");
+      if(mode=="--update") return Tests.Update(args[1]);
+      if(mode=="--shots"){
+        var shots = new Application{ShutdownMode=ShutdownMode.OnExplicitShutdown};
+        Ui.LoadTheme();
+        Speaker.Ui = shots.Dispatcher;
+        return Tests.Shots(args[1]);
+      }
       Store.Load();
       Updater.Enabled = Store.S.AutoUpdate;
       var app = new Application{ShutdownMode=ShutdownMode.OnExplicitShutdown};
@@ -234,5 +245,22 @@ namespace Miqat {
       if(ev.Kind==EventKind.Iqama) return "اقتربت إقامة صلاة "+name;
       return "حان وقت صلاة "+name;
     }
+
+    // ما تعرضه نافذة التنبيه؛ sound حين يُؤذَّن فيظهر زر إيقاف الصوت
+    public static AlertText Describe(PrayerEvent ev, bool sound){
+      string name = Text.PrayerName(ev.Prayer, ev.LocalDate), title;
+      if(ev.Prayer==1) title = ev.Kind==EventKind.Pre ? "قبل "+name : name;
+      else if(ev.Kind==EventKind.Pre) title = "قبل أذان "+name;
+      else if(ev.Kind==EventKind.Iqama) title = "الإقامة لصلاة "+name;
+      else title = "أذان "+name;
+      return new AlertText{Prayer=ev.Prayer, Title=title, Phrase=Phrase(ev), Time=Text.Time(ev.PrayerUtc), Sound=sound};
+    }
+  }
+
+  // محتوى نافذة التنبيه: الصلاة (لأيقونتها)، والعنوان، والعبارة، ووقت الصلاة، وهل يُسمع الأذان
+  public class AlertText {
+    public int Prayer;
+    public string Title, Phrase, Time;
+    public bool Sound;
   }
 }

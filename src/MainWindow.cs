@@ -31,8 +31,12 @@ namespace Miqat
         WindowState before;
         TextBlock countdown;    // عدّاد الرئيسية ما دامت معروضة
         DateTime nextAt;        // ما يعدّ إليه، UTC
+        DateTime warmed;        // موعد التنبيه المنطوق الذي شُغّل له صوت الإيدج مسبقاً، UTC
 
         public FrameworkElement Surface { get { return frame; } }
+
+        // صورة النافذة كما يراها المستخدم، للاختبار الذاتي
+        public void Full(string file) { Tests.Composite(this, file); }
 
         double Scale { get { return FixedScale ? 1 : Store.S.Scale; } }
 
@@ -135,12 +139,41 @@ namespace Miqat
                 if (now >= nextAt) Go("home");
                 else countdown.Text = Text.Countdown(nextAt - now);
             }
+            WarmVoice(now);
             foreach (var ev in scheduler.Due(now)) Alert(ev);
         }
 
+        // أذان الصلاة بصوته المختار؛ وما سواه (قبل الأذان، والإقامة، والشروق) نغمة ثم عبارة منطوقة. ومع كلٍّ نافذة التنبيه
         void Alert(PrayerEvent ev)
         {
             Store.Log("alert: " + App.Phrase(ev));
+            bool adhan = !Spoken(ev);
+            sounding = adhan ? ev.Prayer : -1;
+            if (adhan) Player.Main.PlayAdhan(Store.S.AdhanVolume, Store.S.Prayers[ev.Prayer].Sound, ev.Prayer);
+            else
+            {
+                Player.Main.Play(Sounds.Chime(), Store.S.NotifyVolume);
+                if (!Player.Silent) Speaker.Say(Store.S.NotifyVoice, App.Phrase(ev));
+            }
+            new AlertWindow(App.Describe(ev, adhan)).Show();
+        }
+
+        static bool Spoken(PrayerEvent ev) { return ev.Kind != EventKind.Adhan || ev.Prayer == 1; }
+
+        // صوت الإيدج يحتاج إلى ثوانٍ ليبدأ: يُشغَّل قبل التنبيه المنطوق القادم بنحو دقيقة، مرة لكل تنبيه
+        void WarmVoice(DateTime now)
+        {
+            if (Player.Silent || OnlineVoice.Get(Speaker.Effective(Store.S.NotifyVoice)) == null) return;
+            var events = Schedule.Events(Schedule.Today);
+            events.AddRange(Schedule.Events(Schedule.Today.AddDays(1)));
+            DateTime next = DateTime.MaxValue;
+            foreach (var ev in events)
+                if (Spoken(ev) && ev.At > now && ev.At < next) next = ev.At;
+            if (next > warmed && next - now <= TimeSpan.FromSeconds(60))
+            {
+                warmed = next;
+                EdgeVoice.Warm();
+            }
         }
 
         void Nav()

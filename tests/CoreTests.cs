@@ -194,6 +194,40 @@ namespace Miqat.Tests
             Assert.Equal("حان وقت الشروق", App.Phrase(new PrayerEvent { Kind = EventKind.Adhan, Prayer = 1, LocalDate = Dec }));
             Assert.Equal("حان وقت صلاة العصر", App.Phrase(new PrayerEvent { Kind = EventKind.Adhan, Prayer = 3, LocalDate = Dec }));
         }
+
+        [Fact]
+        public void DescribeGivesTitlePhraseTimeAndSoundByKind()
+        {
+            Use("تيماء");
+            var fri = new DateTime(2026, 12, 4);
+            var evs = Schedule.Events(Dec); evs.AddRange(Schedule.Events(fri));
+            Func<EventKind, int, DateTime, bool, string> d = (k, p, day, sound) =>
+            {
+                var a = App.Describe(evs.Find(e => e.Kind == k && e.Prayer == p && e.LocalDate == day), sound);
+                return a.Prayer + "|" + a.Title + "|" + a.Phrase + "|" + a.Time + "|" + a.Sound;
+            };
+            Assert.Equal("0|قبل أذان الفجر|اقترب وقت أذان صلاة الفجر|5:34 ص|False", d(EventKind.Pre, 0, Dec, false));
+            Assert.Equal("3|أذان العصر|حان وقت صلاة العصر|3:11 م|True", d(EventKind.Adhan, 3, Dec, true));
+            Assert.Equal("1|الشروق|حان وقت الشروق|6:59 ص|False", d(EventKind.Adhan, 1, Dec, false));
+            Assert.Equal("2|الإقامة لصلاة الجمعة|اقتربت إقامة صلاة الجمعة|12:16 م|False", d(EventKind.Iqama, 2, fri, false));
+        }
+
+        [Fact]
+        public void DayLongRunAcrossMidnightWithoutIqama()
+        {
+            Use("تيماء");
+            foreach (var p in Store.S.Prayers) p.IqamaOn = false;
+            DateTime start = Schedule.Times(Dec)[2].AddHours(2);   // 14:15 on the 1st to 14:15 on the 2nd
+            var sc = new Scheduler(start);
+            var got = new System.Collections.Generic.List<string>();
+            for (DateTime t = start.AddSeconds(1); t <= start.AddDays(1); t = t.AddSeconds(1))
+                foreach (var e in sc.Due(t))
+                {
+                    Assert.Equal(e.At, t);
+                    got.Add(e.Kind + "" + e.Prayer + "/" + e.LocalDate.Day);
+                }
+            Assert.Equal("Pre3/1,Adhan3/1,Pre4/1,Adhan4/1,Pre5/1,Adhan5/1,Pre0/2,Adhan0/2,Pre1/2,Adhan1/2,Pre2/2,Adhan2/2", string.Join(",", got));
+        }
     }
 
     public class SettingsTests : Fresh
