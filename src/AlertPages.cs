@@ -25,17 +25,10 @@ namespace Miqat
         // تشغيل التنبيهات كلها أو إيقافها، وشكل نافذتها، والصوت الذي ينطق عباراتها ومستواه
         UIElement AlertOptionsPage()
         {
-            var on = Ui.Switch(!Store.S.AlertsOff, v => { Store.S.AlertsOff = !v; Saved(false); });
-            var all = Ui.Row(Ui.Stack(0, Ui.T("التنبيهات", 15, "Text", true), Ui.Muted("قبل الأذان، والأذان، والإقامة، لكل الصلوات")), on);
-
-            var style = new StackPanel { Orientation = Orientation.Horizontal };
-            foreach (var o in new[] { Ui.O("window", "نافذة في وسط الشاشة"), Ui.O("popup", "نافذة صغيرة في الزاوية") })
-            {
-                string id = (string)o.Value;
-                var b = new RadioButton { Content = o.Label, IsChecked = Store.S.AlertStyle == id, Style = (Style)Ui.Theme["Seg"] };
-                b.Checked += delegate { Store.S.AlertStyle = id; Saved(false); };
-                style.Children.Add(b);
-            }
+            var all = SwitchLine("التنبيهات", "قبل الأذان، والأذان، والإقامة، لكل الصلوات",
+                !Store.S.AlertsOff, v => { Store.S.AlertsOff = !v; Saved(false); });
+            var style = Segments(Store.S.AlertStyle, v => { Store.S.AlertStyle = (string)v; Saved(false); },
+                Ui.O("window", "نافذة في وسط الشاشة"), Ui.O("popup", "نافذة صغيرة في الزاوية"));
 
             var voices = new List<Ui.Option>();
             foreach (var v in OnlineVoice.All) voices.Add(Ui.O(v.Id, v.Name));
