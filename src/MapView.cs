@@ -151,7 +151,8 @@ namespace Miqat
             foreach (var k in shown.Keys) if (!need.Contains(k)) drop.Add(k);
             foreach (var k in drop) { Children.Remove(shown[k]); shown.Remove(k); }
 
-            Canvas.SetLeft(marker, X(Lng) * s - ox - 20);
+            double mx = X(Lng) + Math.Round((cx - X(Lng)) / 256.0) * 256.0;   // نسخة العالم الظاهرة بعد اللفّ
+            Canvas.SetLeft(marker, mx * s - ox - 20);
             Canvas.SetTop(marker, Y(Lat) * s - oy - 39);
         }
 

@@ -112,6 +112,7 @@ namespace Miqat
       bool recovered = EdgeVoice.Say(OnlineVoice.Get("noura"), "تجربة", 1, 1, () => false);
       Check("recovers from stuck browser", stuck > 0 && recovered, "stuck processes " + stuck + ", " + sw.Elapsed.TotalSeconds.ToString("0.0") + "s " + EdgeVoice.LastError);
       EdgeVoice.Close();
+      System.Environment.SetEnvironmentVariable("__COMPAT_LAYER", null);
 
       // be offline and the same voice asked again: the adhan must still be
       // announced (with a Windows voice) and come back quickly

@@ -51,7 +51,7 @@ namespace Miqat
 
         public static int CityCount { get { Load(); return tables.Count; } }
         public static DateTime First { get { Load(); return first; } }
-        public static DateTime Last { get { Load(); return first.AddDays(days - 1); } }
+        public static DateTime Last { get { Load(); return days > 0 ? first.AddDays(days - 1) : first; } }
 
         public static bool TryGet(int cityId, DateTime date, int[] minutes)
         {

@@ -23,12 +23,14 @@ namespace Miqat
         {
             get
             {
-                if (zone == null)
+                var z = zone;   // Reset من خيط آخر قد يمحو الحقل بين القراءتين
+                if (z == null)
                 {
-                    try { zone = TimeZoneInfo.FindSystemTimeZoneById(Store.S.TzId); }
-                    catch (Exception ex) { Store.Log("zone " + Store.S.TzId + ": " + ex.Message); zone = TimeZoneInfo.Local; }
+                    try { z = TimeZoneInfo.FindSystemTimeZoneById(Store.S.TzId); }
+                    catch (Exception ex) { Store.Log("zone " + Store.S.TzId + ": " + ex.Message); z = TimeZoneInfo.Local; }
+                    zone = z;
                 }
-                return zone;
+                return z;
             }
         }
 
