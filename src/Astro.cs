@@ -130,10 +130,10 @@ namespace Miqat
             lat = Math.Max(-65.5, Math.Min(65.5, lat));
             var today = new SolarDay(date, lat, lng);
             var tomorrow = new SolarDay(date.AddDays(1), lat, lng);
-            double setOsh = today.HourAngle(-50 / 60.0, false);
-            double riseOsh = today.HourAngle(-50 / 60.0, true);
-            double setOsh2 = tomorrow.HourAngle(-50 / 60.0, false) + 24;
-            double nightTime = setOsh2 - riseOsh;
+            double sunrise = today.HourAngle(-50 / 60.0, false);
+            double sunset = today.HourAngle(-50 / 60.0, true);
+            double nextSunrise = tomorrow.HourAngle(-50 / 60.0, false) + 24;
+            double nightTime = nextSunrise - sunset;
             double shadowFactor = hanafi ? 2 : 1;
             double asrAngle = Math.Atan(1 / (shadowFactor + Tan(Math.Abs(lat - today.Declination)))) * R2D;
             double asr = today.HourAngle(asrAngle, true);
@@ -145,10 +145,10 @@ namespace Miqat
                 ? UmmAlQuraFajr(date, lat, lng, method.FajrAngle)
                 : today.HourAngle(-method.FajrAngle, false);
             if (highLat != "none") {
-                double night = setOsh - NightPortion(highLat, method.FajrAngle) * nightTime;
+                double night = sunrise - NightPortion(highLat, method.FajrAngle) * nightTime;
                 if (double.IsNaN(fajr) || fajr < night) fajr = night;
             } else if (double.IsNaN(fajr)) {
-                fajr = setOsh - nightTime / 2;
+                fajr = sunrise - nightTime / 2;
             }
             double isha; bool fixedIsha = method.IshaInterval > 0;
             int interval = method.IshaInterval;
@@ -158,15 +158,15 @@ namespace Miqat
             } else {
                 isha = today.HourAngle(-method.IshaAngle, true);
                 if (highLat != "none") {
-                    double night = riseOsh + NightPortion(highLat, method.IshaAngle) * nightTime;
+                    double night = sunset + NightPortion(highLat, method.IshaAngle) * nightTime;
                     if (double.IsNaN(isha) || isha > night) isha = night;
                 } else if (double.IsNaN(isha)) {
-                    isha = riseOsh + nightTime / 2;
+                    isha = sunset + nightTime / 2;
                 }
             }
             var r = new DayTimes();
-            double[] hours = { fajr, setOsh, today.Transit, asr, riseOsh,
-                               fixedIsha ? riseOsh + interval / 60.0 : isha };
+            double[] hours = { fajr, sunrise, today.Transit, asr, sunset,
+                               fixedIsha ? sunset + interval / 60.0 : isha };
             for (int k = 0; k < 6; k++) {
                 r.Raw[k] = At(date, hours[k]);
                 r.T[k] = RoundMinute(r.Raw[k].AddSeconds(method.Id == "ummalqura" ? UmmAlQuraRounding[k] : 0));
@@ -237,9 +237,9 @@ namespace Miqat
                     cur.RightAscension, prev.RightAscension, next.RightAscension, approx));
                 double declination = Interpolate(cur.Declination, prev.Declination, next.Declination, approx);
                 double hourAngle = sidereal + lng - rightAscension;
-                double sinAltitude = Math.Asin(Sin(lat) * Sin(declination)
+                double actualAltitude = Math.Asin(Sin(lat) * Sin(declination)
                     + Cos(lat) * Cos(declination) * Cos(hourAngle)) * R2D;
-                double delta = (sinAltitude - altitude) / (360 * Cos(declination) * Cos(lat) * Sin(hourAngle));
+                double delta = (actualAltitude - altitude) / (360 * Cos(declination) * Cos(lat) * Sin(hourAngle));
                 return (approx + delta) * 24;
             }
         }
