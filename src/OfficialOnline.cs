@@ -18,15 +18,8 @@ namespace Miqat
         static readonly Dictionary<string, DateTime> failed = new Dictionary<string, DateTime>();
         static readonly HashSet<string> busy = new HashSet<string>();
         static readonly object gate = new object();
-        static Action hq;
         /// <summary>يُطلق هذا الحدث عند اكتمال جلب جدول جديد.</summary>
-        public static event Action Updated
-        {
-            add { Action a, b; do { a = hq; b = (Action)Delegate.Combine(a, value); }
-                while (Interlocked.CompareExchange(ref hq, b, a) != a); }
-            remove { Action a, b; do { a = hq; b = (Action)Delegate.Remove(a, value); }
-                while (Interlocked.CompareExchange(ref hq, b, a) != a); }
-        }
+        public static event Action Updated;
 
         static string Key(double lat, double lng, int year)
         {
@@ -129,7 +122,7 @@ namespace Miqat
                 lock (gate) failed[key] = DateTime.UtcNow;
             }
             finally { lock (gate) busy.Remove(key); }
-            Action h = hq;
+            Action h = Updated;
             if (ok && h != null) h();
         }
 
