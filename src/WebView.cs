@@ -95,7 +95,7 @@ namespace Miqat
         public void ThemeChanged()
         {
             if (view == null) return;
-            view.DefaultBackgroundColor = Background_();
+            view.DefaultBackgroundColor = BackgroundColor();
             Send();
         }
 
@@ -115,7 +115,7 @@ namespace Miqat
             view = null; ready = false;
         }
 
-        static System.Drawing.Color Background_()
+        static System.Drawing.Color BackgroundColor()
         {
             var c = ((SolidColorBrush)Ui.B("Bg")).Color;
             return System.Drawing.Color.FromArgb(c.R, c.G, c.B);
@@ -141,7 +141,7 @@ namespace Miqat
         {
             Children.Clear();
             if (!loaderSet) { CoreWebView2Environment.SetLoaderDllFolderPath(WebLibs.Loader()); loaderSet = true; }
-            var view = this.view = new WebView2 { DefaultBackgroundColor = Background_() };
+            var view = this.view = new WebView2 { DefaultBackgroundColor = BackgroundColor() };
             Children.Add(view);
             try
             {
