@@ -62,15 +62,15 @@ namespace Miqat
         }
 
         // قياس web mercator الشائع: x خطي في الطول، y لوغاريتمية لأن الخرائط تتشوه قرب القطبين
-        static double X(double lng) { return (lng + 180.0) / 360.0 * 256.0; }
+        static double X(double lng) { return (lng + 180.0) / 360.0 * Tile; }
         static double Y(double lat)
         {
             lat = Math.Max(-85.0, Math.Min(85.0, lat));
             double r = lat * Math.PI / 180.0;
-            return (1 - Math.Log(Math.Tan(r) + 1 / Math.Cos(r)) / Math.PI) / 2 * 256.0;
+            return (1 - Math.Log(Math.Tan(r) + 1 / Math.Cos(r)) / Math.PI) / 2 * Tile;
         }
-        static double LngOf(double x) { return x / 256.0 * 360.0 - 180.0; }
-        static double LatOf(double y) { return Math.Atan(Math.Sinh(Math.PI * (1 - 2 * y / 256.0))) * 180.0 / Math.PI; }
+        static double LngOf(double x) { return x / Tile * 360.0 - 180.0; }
+        static double LatOf(double y) { return Math.Atan(Math.Sinh(Math.PI * (1 - 2 * y / Tile))) * 180.0 / Math.PI; }
 
         public string Layer { get { return layer; } set { layer = value; Draw(); } }
 
@@ -151,7 +151,7 @@ namespace Miqat
             foreach (var k in shown.Keys) if (!need.Contains(k)) drop.Add(k);
             foreach (var k in drop) { Children.Remove(shown[k]); shown.Remove(k); }
 
-            double mx = X(Lng) + Math.Round((cx - X(Lng)) / 256.0) * 256.0;   // نسخة العالم الظاهرة بعد اللفّ
+            double mx = X(Lng) + Math.Round((cx - X(Lng)) / Tile) * Tile;   // نسخة العالم الظاهرة بعد اللفّ
             Canvas.SetLeft(marker, mx * s - ox - 20);
             Canvas.SetTop(marker, Y(Lat) * s - oy - 39);
         }
@@ -229,7 +229,7 @@ namespace Miqat
             {
                 double s = Math.Pow(2, zoom);
                 cx -= (now.X - last.X) / s;
-                cy = Math.Max(0, Math.Min(256, cy - (now.Y - last.Y) / s));
+                cy = Math.Max(0, Math.Min(Tile, cy - (now.Y - last.Y) / s));
                 Draw();
             }
             last = now;
@@ -286,17 +286,17 @@ namespace Miqat
             grid.RowDefinitions.Add(new RowDefinition());
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-            var mode = new RadioButton { Content = "قمر صناعي", IsChecked = true, GroupName = "layer",
+            var satellite = new RadioButton { Content = "قمر صناعي", IsChecked = true, GroupName = "layer",
                 Style = (Style)Ui.Theme["Seg"], Width = 110 };
-            var mapm = new RadioButton { Content = "خريطة", GroupName = "layer",
+            var street = new RadioButton { Content = "خريطة", GroupName = "layer",
                 Style = (Style)Ui.Theme["Seg"], Width = 90 };
             var source = Ui.T("", 10.5, "Muted", false);
-            mode.Checked += delegate { map.Layer = "sat"; source.Text = "\u200EImagery © Esri, Maxar, Earthstar Geographics"; };
-            mapm.Checked += delegate { map.Layer = "street"; source.Text = "\u200E© OpenStreetMap contributors"; };
+            satellite.Checked += delegate { map.Layer = "sat"; source.Text = "\u200EImagery © Esri, Maxar, Earthstar Geographics"; };
+            street.Checked += delegate { map.Layer = "street"; source.Text = "\u200E© OpenStreetMap contributors"; };
             source.Text = "\u200EImagery © Esri, Maxar, Earthstar Geographics";
 
             var layers = new StackPanel { Orientation = Orientation.Horizontal };
-            layers.Children.Add(mode); layers.Children.Add(mapm);
+            layers.Children.Add(satellite); layers.Children.Add(street);
 
             var plus = Ui.Button("+", "Btn", delegate { map.ZoomBy(1, null); });
             var minus = Ui.Button("−", "Btn", delegate { map.ZoomBy(-1, null); });
@@ -321,7 +321,7 @@ namespace Miqat
                 Child = new TextBlock
                 {
                     Text = "تعذر تحميل الخريطة. تأكد من الإنترنت.", FontSize = 13,
-                    Foreground = (SolidColorBrush)System.Windows.Media.Brushes.White
+                    Foreground = Brushes.White
                 }
             };
             box.Children.Add(warn);
@@ -359,7 +359,7 @@ namespace Miqat
 
             Content = grid;
             PreviewKeyDown += delegate(object s, KeyEventArgs e) { if (e.Key == Key.Escape) DialogResult = false; };
-            Loaded += new RoutedEventHandler(OnLoaded);
+            Loaded += OnLoaded;
         }
 
         void OnLoaded(object sender, RoutedEventArgs e)
