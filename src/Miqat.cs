@@ -55,8 +55,7 @@ namespace Miqat
           }
         }
       }
-      long years = cities;
-      Check("verify all official values", wrong == 0 && compared == years * ((Official.Last - Official.First).Days + 1) * 6, "cities=" + cities + " compared=" + compared + " expected=" + (years * ((Official.Last - Official.First).Days + 1) * 6) + " wrong=" + wrong + " " + first);
+      Check("verify all official values", wrong == 0 && compared == cities * ((Official.Last - Official.First).Days + 1) * 6, "cities=" + cities + " compared=" + compared + " expected=" + (cities * ((Official.Last - Official.First).Days + 1) * 6) + " wrong=" + wrong + " " + first);
     }
 
     // Each online voice is tried in turn and must answer with its own name;
@@ -137,7 +136,7 @@ namespace Miqat
       Schedule.Reset();
       Check("online fetched", Schedule.SourceOf(day) == Source.Fetched, null);
       // it must match the bundled official Tayma values
-      int seconds = 0, worst = 0;
+      int different = 0, worst = 0;
       int[] o = new int[6];
       int tayma = 0;
       foreach (var c in Cities.Find("السعودية").Cities) if (c.Name == "تيماء") tayma = c.Id;
@@ -149,11 +148,11 @@ namespace Miqat
         {
           DateTime l = Schedule.Local(t[p]);
           int diff = Math.Abs(l.Hour * 60 + l.Minute - o[p]);
-          if (diff > 0) seconds++;
+          if (diff > 0) different++;
           worst = Math.Max(worst, diff);
         }
       }
-      Check("online matches bundled Tayma", worst <= 1 && seconds < 40, "different=" + seconds + " worst=" + worst);
+      Check("online matches bundled Tayma", worst <= 1 && different < 40, "different=" + different + " worst=" + worst);
     }
 
     static bool Near(DateTime d, string expected, int minutes)
@@ -303,8 +302,7 @@ namespace Miqat
       Check("old minutes updated once", dropped && upgrade.Prayers[0].IqamaMin == 25, null);
       // an empty or unknown notification voice falls back to the default one
       Check("default voice", Speaker.Effective("") == "hamed" && Speaker.Effective("salma") == "salma" && Speaker.Effective("windows") == "windows" && Speaker.Effective("none") == "none" && Speaker.Effective(@"C:\no\x.mp3") == "hamed", null);
-      string ct = "phrases";
-      Check(ct, App.Phrase(new PrayerEvent { Kind = EventKind.Pre, Prayer = 0, LocalDate = dec }) == "اقترب وقت أذان صلاة الفجر" &&
+      Check("phrases", App.Phrase(new PrayerEvent { Kind = EventKind.Pre, Prayer = 0, LocalDate = dec }) == "اقترب وقت أذان صلاة الفجر" &&
         App.Phrase(new PrayerEvent { Kind = EventKind.Iqama, Prayer = 2, LocalDate = new DateTime(2026, 12, 4) }) == "اقتربت إقامة صلاة الجمعة" &&
         App.Phrase(new PrayerEvent { Kind = EventKind.Adhan, Prayer = 1, LocalDate = dec }) == "حان وقت الشروق", null);
       Store.S.Prayers[4].IqamaMin = 7; Store.S.LocName = "تجربة"; Store.Save();
@@ -364,8 +362,8 @@ namespace Miqat
         if (f == null) answer = "none " + Updater.Error;
         else
         {
-          string zip = Updater.Download(f);
-          answer = "ok " + f.Version + " " + new IO.FileInfo(zip).Length + " " + zip;
+          string path = Updater.Download(f);
+          answer = "ok " + f.Version + " " + new IO.FileInfo(path).Length + " " + path;
         }
       }
       catch (Exception x) { answer = "rejected " + x.Message; }
@@ -437,14 +435,14 @@ namespace Miqat
           webRect = new Rect(w.Web.TranslatePoint(new Point(0, 0), page), new Size(w.Web.ActualWidth, w.Web.ActualHeight));
         }
       }
-      var V = new System.Windows.Media.DrawingVisual();
-      using (var dc = V.RenderOpen())
+      var v = new System.Windows.Media.DrawingVisual();
+      using (var dc = v.RenderOpen())
       {
         dc.DrawRectangle(Ui.B("Bg"), null, new Rect(0, 0, pw, ph));
         dc.DrawRectangle(new System.Windows.Media.VisualBrush(surface) { Stretch = System.Windows.Media.Stretch.Fill }, null, new Rect(0, 0, pw, ph));
         if (web != null) dc.DrawImage(web, webRect);
       }
-      IO.File.WriteAllBytes(file, Ui.Png(Ui.Render(V, (int)Math.Ceiling(pw), (int)Math.Ceiling(ph), 96)));
+      IO.File.WriteAllBytes(file, Ui.Png(Ui.Render(v, (int)Math.Ceiling(pw), (int)Math.Ceiling(ph), 96)));
     }
 
     // a brand new window sometimes has not finished measuring when it is
